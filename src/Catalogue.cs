@@ -15,6 +15,7 @@ internal sealed class Design
 {
 	internal string Id, Child, Family, Gate, Station, English, French, Source, NativeExtensionName;
 	internal AssetID Asset;
+	internal CraftingStation BuildStation;
 	internal Piece.UsageTagFlags Tags;
 	internal KeyValuePair<string, int>[] Cost;
 	internal string PrefabName => "ZFWC_" + Id;
@@ -101,6 +102,7 @@ internal static class Catalogue
 						m_resItem = Named(entry.Key)?.GetComponent<ItemDrop>() ?? throw new InvalidDataException(entry.Key),
 						m_amount = entry.Value, m_amountPerLevel = 0, m_recover = true }).ToArray();
 					var station = Named(d.Station)?.GetComponent<CraftingStation>() ?? throw new InvalidDataException(d.Station);
+					d.BuildStation = station;
 					created = Replica.Create(d, model, requirements, station);
 					var piece = created.GetComponent<Piece>();
 					Pieces.Add(piece, d);

@@ -549,7 +549,7 @@ namespace Ellavex.Worldcraft
         private static void ApplyRemote(long sender, ZPackage packet)
         {
             if (!FromServer(sender)) return;
-            for (var count = packet.ReadInt(), i = 0; i < count; ++i)
+            for (int count = packet.ReadInt(), i = 0; i < count; ++i)
             {
                 var piece = ZNetScene.instance.FindInstance(packet.ReadZDOID())?.GetComponent<Piece>();
                 var point = packet.ReadVector3();

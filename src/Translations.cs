@@ -1,0 +1,19 @@
+/*
+ * Hands the two translation tables to the localization, one dictionary per language: interface labels
+ * under their own keys and piece names under each design's token.
+ */
+using System.Linq;
+using Jotunn.Managers;
+
+namespace Ellavex.Worldcraft;
+
+static partial class Words
+{
+  internal static void Register()
+  {
+    var localization = LocalizationManager.Instance.GetLocalization();
+    for (int i = 0; i < Languages.Length; i++)
+      localization.AddTranslation(Languages[i], Labels.ToDictionary(row => row.Key, row => row.Value[i])
+        .Concat(Names.ToDictionary(row => "zfwc_" + row.Key, row => row.Value[i])).ToDictionary(row => row.Key, row => row.Value));
+  }
+}
