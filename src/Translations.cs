@@ -13,7 +13,7 @@ static partial class Words
   {
     var localization = LocalizationManager.Instance.GetLocalization();
     for (int i = 0; i < Languages.Length; i++)
-      localization.AddTranslation(Languages[i], Labels.ToDictionary(row => row.Key, row => row.Value[i])
-        .Concat(Names.ToDictionary(row => "zfwc_" + row.Key, row => row.Value[i])).ToDictionary(row => row.Key, row => row.Value));
+      localization.AddTranslation(Languages[i], Labels.Select(row => (row.Key, row.Value))
+        .Concat(Names.Select(row => ("zfwc_" + row.Key, row.Value))).ToDictionary(row => row.Item1, row => row.Item2[i]));
   }
 }
