@@ -43,8 +43,8 @@ namespace Jotunn.Managers
     public class PrefabManager
     {
         public static PrefabManager Instance { get; } = new();
-        readonly List<GameObject> prefabs = new();
-        public GameObject GetPrefab(string name) => prefabs.FirstOrDefault(p => p && p.name == name);
+        /// <summary>Any loaded object of that name, prefabs (made first) before their instances.</summary>
+        public GameObject GetPrefab(string name) => Engine.Live().FirstOrDefault(p => p.name == name);
     }
 
     public class AssetManager
