@@ -74,4 +74,89 @@ public class PlacementRulesTests
             Clear(player, piece, made);
         }
     }
+
+    [Fact]
+    public void NoBuildLocationRefusesOnlyWhilePlacementIsRestricted()
+    {
+        World.Start();
+        var player = World.Player;
+        var piece = Bench;
+        var made = new List<GameObject> { Ready(player, piece), World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f)) };
+        var site = new GameObject("Site");
+        site.transform.position = Target;
+        site.AddComponent<Location>();
+        made.Add(site);
+        try
+        {
+            Assert.Empty(Click(player, Target));
+            Assert.Equal(Localization.instance.Localize("$msg_nobuildzone"), MessageHud.instance.LastMessage);
+            WorldcraftPlugin.RestrictPlacement.Value = false;
+            var placed = Click(player, Target);
+            made.AddRange(placed.Select(p => p.gameObject));
+            Assert.Single(placed);
+        }
+        finally
+        {
+            WorldcraftPlugin.RestrictPlacement.Value = true;
+            Clear(player, piece, made);
+        }
+    }
+
+    [Fact]
+    public void CatalogueExtensionNeedsItsStationUnlessFreeAndCountsAsTheNativeUpgrade()
+    {
+        World.Start();
+        var player = World.Player;
+        var piece = Catalogue.Entries.First(p => Catalogue.Pieces[p].Id == "viking_forge_ext1");
+        var made = new List<GameObject> { Ready(player, piece), World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f)) };
+        try
+        {
+            Assert.Empty(Click(player, Target));
+            Assert.Equal(Localization.instance.Localize("$msg_extensionmissingstation"), MessageHud.instance.LastMessage);
+            player.SetNoPlacementCost(true);
+            var placed = Click(player, Target);
+            made.AddRange(placed.Select(p => p.gameObject));
+            Assert.Single(placed);
+            player.SetNoPlacementCost(false);
+            var forge = World.Spawn("forge", Target + Vector3.right * 2f).GetComponent<CraftingStation>();
+            made.Add(forge.gameObject);
+            made.Add(World.Spawn("forge_ext1", Target + Vector3.right * 3f));
+            Assert.Equal(2, forge.GetLevel());
+        }
+        finally
+        {
+            player.SetNoPlacementCost(false);
+            Clear(player, piece, made);
+        }
+    }
+
+    [Fact]
+    public void AdminRuleChangeReachesSecondClientAndNonAdminChangesNothing()
+    {
+        World.Start();
+        var client = World.Server.Join();
+        var player = World.Join("Second", 2);
+        var piece = Bench;
+        var made = new List<GameObject> { Ready(player, piece), client.gameObject, player.gameObject };
+        try
+        {
+            BuildRules.Set(BuildRules.Rule.Station, false);
+            ZRoutedRpc.instance.InvokeRoutedRPC(client.GetServerPeer().m_uid, "ValhAllCraft_SetBuildRule", (int)BuildRules.Rule.Station, false);
+            Assert.True(WorldcraftPlugin.RequireStation.Value);
+            Assert.Empty(Click(player, Target));
+            World.Server.m_adminList.Add(client.GetUID());
+            BuildRules.Set(BuildRules.Rule.Station, false);
+            Assert.False(WorldcraftPlugin.RequireStation.Value);
+            var placed = Click(player, Target);
+            made.AddRange(placed.Select(p => p.gameObject));
+            Assert.Single(placed);
+        }
+        finally
+        {
+            World.Server.m_adminList.Remove(client.GetUID());
+            WorldcraftPlugin.RequireStation.Value = true;
+            World.Server.Use();
+            Clear(player, piece, made);
+        }
+    }
 }

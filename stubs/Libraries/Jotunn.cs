@@ -86,7 +86,8 @@ namespace Jotunn.Managers
     public class SynchronizationManager
     {
         public static SynchronizationManager Instance { get; } = new();
-        public bool PlayerIsAdmin { get; set; }
+        /// <summary>The current session is on its server's admin list.</summary>
+        public bool PlayerIsAdmin => ZNet.instance && ZNet.instance.OnAdminList;
         internal int Broadcasts;
         void SynchronizeChangedConfig() => Broadcasts++;
     }

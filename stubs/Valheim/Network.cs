@@ -202,6 +202,7 @@ public class ZNet : MonoBehaviour
         return new ZNetPeer { m_uid = uid, m_characterID = view && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None };
     }
     public bool IsAdmin(long uid) => m_adminList.Contains(uid);
+    internal bool OnAdminList => (m_server ? m_server : this).IsAdmin(m_sessionID);
 }
 
 public class ZRoutedRpc
