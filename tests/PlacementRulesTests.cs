@@ -67,6 +67,9 @@ public class PlacementRulesTests
             placed = Click(player, Target + Vector3.forward * 2f);
             made.AddRange(placed.Select(p => p.gameObject));
             Assert.Single(placed);
+            player.m_customData.Remove("zfwc.discovered." + Catalogue.Pieces[piece].Gate);
+            GameCamera.instance.Aim(player.transform.position + Vector3.up * 1.6f, Target + Vector3.back * 2f);
+            Assert.False(player.TryPlacePiece(piece));
         }
         finally
         {
