@@ -11,7 +11,7 @@ public class PlacementRulesTests
     static Piece Bench => Catalogue.Entries.First(p => Catalogue.Pieces[p].Id == "viking_bench");
 
     /// <summary>Unlocks the piece's gate, selects it on the hammer and makes ground to aim at.</summary>
-    static GameObject Ready(Player player, Piece piece)
+    internal static GameObject Ready(Player player, Piece piece)
     {
         var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") };
         var box = ground.AddComponent<BoxCollider>();
@@ -25,7 +25,7 @@ public class PlacementRulesTests
     }
 
     /// <summary>Aims at the target and clicks as the player does; the pieces placed there.</summary>
-    static List<Piece> Click(Player player, Vector3 target)
+    internal static List<Piece> Click(Player player, Vector3 target)
     {
         GameCamera.instance.Aim(player.transform.position + Vector3.up * 1.6f, target);
         Input.Press(KeyCode.Mouse0);
@@ -37,7 +37,7 @@ public class PlacementRulesTests
         return near.Where(p => p.IsPlacedByPlayer()).ToList();
     }
 
-    static void Clear(Player player, Piece piece, List<GameObject> made)
+    internal static void Clear(Player player, Piece piece, List<GameObject> made)
     {
         player.GetBuildTool().SetSelected(null);
         player.m_customData.Remove("zfwc.discovered." + Catalogue.Pieces[piece].Gate);

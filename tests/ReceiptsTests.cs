@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ellavex.Worldcraft;
+using UnityEngine;
+using Xunit;
+
+public class ReceiptsTests
+{
+    static readonly Vector3 Target = new(3f, 0f, 0f);
+
+    static int Dropped(string item) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+        .Where(d => d.name.StartsWith(item) && Vector3.Distance(d.transform.position, Target) < 3f).Sum(d => d.m_itemData.m_stack);
+
+    /// <summary>Aims at the piece and dismantles it with the hammer's remove button.</summary>
+    static void Remove(Player player, Piece piece)
+    {
+        GameCamera.instance.Aim(player.transform.position + Vector3.up * 1.6f, piece.transform.position + Vector3.up * 0.5f);
+        Input.Press(KeyCode.Mouse2);
+        Engine.Frame();
+        Input.Release(KeyCode.Mouse2);
+        Engine.Frame();
+    }
+
+    [Fact]
+    public void RemovingAPieceRefundsWhatWasPaidEvenAfterTheCostChanges()
+    {
+        World.Start();
+        var player = World.Player;
+        var bench = Catalogue.Entries.First(p => Catalogue.Pieces[p].Id == "viking_bench");
+        var made = new List<GameObject> { PlacementRulesTests.Ready(player, bench) };
+        WorldcraftPlugin.RequireStation.Value = false;
+        int wood = player.GetInventory().CountItems("$item_wood");
+        try
+        {
+            var placed = PlacementRulesTests.Click(player, Target).Single();
+            made.Add(placed.gameObject);
+            Assert.Equal(wood - 4, player.GetInventory().CountItems("$item_wood"));
+            Assert.Equal("Wood:4", placed.GetComponent<ZNetView>().GetZDO().GetString(BuildReceipts.Key));
+            bench.m_resources[0].m_amount = 9;
+            Remove(player, placed);
+            Assert.False(placed);
+            Assert.Equal(4, Dropped("Wood"));
+        }
+        finally
+        {
+            bench.m_resources[0].m_amount = 4;
+            WorldcraftPlugin.RequireStation.Value = true;
+            player.GetInventory().RemoveItem("$item_wood", player.GetInventory().CountItems("$item_wood") - wood);
+            made.AddRange(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.transform.parent == null && d.name.Contains("(Clone)")).Select(d => d.gameObject));
+            PlacementRulesTests.Clear(player, bench, made);
+        }
+    }
+
+    [Fact]
+    public void PiecesWithoutAReceiptRefundTheirLegacyCostOnce()
+    {
+        World.Start();
+        var player = World.Player;
+        var made = new List<GameObject>();
+        try
+        {
+            var legacy = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
+            made.Add(legacy.gameObject);
+            legacy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+            legacy.DropResources();
+            Assert.Equal(2, Dropped("Wood"));
+            legacy.DropResources();
+            Assert.Equal(2, Dropped("Wood"));
+        }
+        finally
+        {
+            made.AddRange(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.Contains("(Clone)")).Select(d => d.gameObject));
+            foreach (var o in made) Object.Destroy(o);
+            Engine.Frame();
+        }
+    }
+}
