@@ -16,6 +16,7 @@ public class KnowledgeTests
         var bench = Entry("viking_bench");
         var wall = Entry("stone_block");
         var circle = new GameObject("StoneCircle1").AddComponent<Location>();
+        circle.transform.position = new Vector3(500f, 0f, 500f);
         try
         {
             Engine.Run(1);
