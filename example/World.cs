@@ -30,6 +30,10 @@ public static class World
         Hammer = Prefab("Hammer").AddComponent<ItemDrop>();
         Hammer.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_hammer", m_itemType = ItemDrop.ItemData.ItemType.Tool,
             m_buildPieces = Hammer.gameObject.AddComponent<PieceTable>() };
+        var repair = Prefab("piece_repair").AddComponent<Piece>();
+        repair.m_name = "$piece_repair";
+        repair.m_repairPiece = true;
+        Hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(repair.gameObject);
         var items = new List<GameObject> { Hammer.gameObject };
         foreach (var name in Materials)
         {
