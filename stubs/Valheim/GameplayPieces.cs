@@ -175,7 +175,6 @@ public class PieceTable : MonoBehaviour
             if (piece.m_category == Piece.PieceCategory.All) foreach (List<Piece> list in m_availablePiecesByCategory) list.Add(piece);
             else m_availablePiecesByCategory[(int)piece.m_category].Add(piece);
         }
-        if (m_selectedPiece && !m_availablePieces.Contains(m_selectedPiece)) m_selectedPiece = null;
     }
 
     public List<Piece> GetAvailablePieces(int category)
