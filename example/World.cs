@@ -18,6 +18,9 @@ public static class World
     /// <summary>Materials the catalogue costs name, and what the player carries of each.</summary>
     public static readonly string[] Materials = { "Wood", "LeatherScraps", "Stone", "Iron", "Copper" };
 
+    /// <summary>Food, drink and trophy the fixtures' templates name; players carry none of them.</summary>
+    public static readonly string[] Provisions = { "RawMeat", "CookedMeat", "MeadBaseTasty", "MeadTasty", "TrophyEikthyr" };
+
     /// <summary>The plug-in and the world, built once per process.</summary>
     public static void Start()
     {
@@ -35,10 +38,11 @@ public static class World
         repair.m_repairPiece = true;
         Hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(repair.gameObject);
         var items = new List<GameObject> { Hammer.gameObject };
-        foreach (var name in Materials)
+        foreach (var name in Materials.Concat(Provisions))
         {
             var item = Prefab(name).AddComponent<ItemDrop>();
-            item.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + name.ToLowerInvariant(), m_maxStackSize = 50 };
+            item.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + name.ToLowerInvariant(), m_maxStackSize = 50,
+                m_itemType = name == "MeadTasty" ? ItemDrop.ItemData.ItemType.Consumable : ItemDrop.ItemData.ItemType.Material };
             items.Add(item.gameObject);
         }
         var db = new GameObject("_ObjectDB");
@@ -123,6 +127,25 @@ public static class World
             "prop_chest", "prop_preptable", "prop_forge_ext1", "ruin_wall", "dvergrprops_barrel", "dvergr_lantern", "hildir_wagon",
             "hildir_maptable", "goblin_totem", "portal_ring", "runestone_meadows", "BossStone_Eikthyr", "piece_maypole_prop", "ice_wall" })
             list.Add(Networked(source));
+        // The templates' settings and the native parts of the sources that the fixtures copy.
+        GameObject Get(string name) => list.First(p => p.name == name);
+        ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>();
+        GameObject Child(GameObject parent, string name) { var child = new GameObject(name); child.transform.SetParent(parent.transform, false); return child; }
+        Get("fire_pit").GetComponent<Fireplace>().m_fuelItem = Item("Wood");
+        var grill = Get("piece_cookingstation").GetComponent<CookingStation>();
+        grill.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat") });
+        grill.m_requireFire = false;
+        Get("fermenter").GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBaseTasty"), m_to = Item("MeadTasty") });
+        Child(Get("goblin_totem"), "chest").AddComponent<Container>();
+        var rune = Get("runestone_meadows").AddComponent<RuneStone>();
+        (rune.m_topic, rune.m_label, rune.m_text) = ("Meadows", "meadows", "Blank placeholder text");
+        var memorial = Get("BossStone_Eikthyr").AddComponent<BossStone>();
+        memorial.m_mesh = memorial.GetComponent<MeshRenderer>();
+        memorial.m_activeEffect = Child(memorial.gameObject, "glow");
+        memorial.m_itemStand = Child(memorial.gameObject, "itemstand").AddComponent<ItemStand>();
+        memorial.m_itemStand.m_attachOther = Child(memorial.m_itemStand.gameObject, "attach").transform;
+        memorial.m_itemStand.m_dropSpawnPoint = Child(memorial.m_itemStand.gameObject, "drop").transform;
+        memorial.m_itemStand.m_supportedItems.Add(Item("TrophyEikthyr"));
         return list;
     }
 }

@@ -15,7 +15,12 @@ internal static class WorldLandmarks
         var own = root.AddComponent<MapTable>();
         own.m_name = piece.m_name;
         own.m_writeEffects = template.m_writeEffects;
-        FixtureBuilder.Route(visual, own);
+        // The table is used through its read and write switches, one at each end of the model.
+        own.m_readSwitch = FixtureBuilder.Child(visual, "Read map").gameObject.AddComponent<Switch>();
+        own.m_writeSwitch = FixtureBuilder.Child(visual, "Write map").gameObject.AddComponent<Switch>();
+        own.m_readSwitch.transform.localPosition = Vector3.left * 0.5f;
+        own.m_writeSwitch.transform.localPosition = Vector3.right * 0.5f;
+        FixtureBuilder.Route(visual, own.m_readSwitch).Choices = new MonoBehaviour[] { own.m_readSwitch, own.m_writeSwitch };
     }
 
     /// <summary>
