@@ -72,4 +72,78 @@ public class HammerMenuTests
             Hud.instance.HidePieceSelection();
         }
     }
+
+    static void Tab(BuildUi ui, Piece.PieceCategory category) => ui.transform.Find("Panel/Tabs/" + category).GetComponent<Button>().onClick.Invoke();
+
+    [Fact]
+    public void SearchFoldsAccentsAndCaseAcrossLanguagesAndEmptyTextListsTheCategoryAgain()
+    {
+        World.Start();
+        var all = WorldcraftPlugin.ShowAll.Value;
+        var ui = Hud.instance.m_buildUi;
+        var table = World.Player.GetBuildTool();
+        var category = table.m_selectedCategory;
+        try
+        {
+            WorldcraftPlugin.ShowAll.Value = true;
+            Hud.instance.ShowPieceSelection();
+            Tab(ui, Piece.PieceCategory.Crafting);
+            Assert.Equal("English", Localization.instance.GetSelectedLanguage());
+            var prep = Buttons(ui).Single(b => Catalogue.Pieces.TryGetValue(b.Piece, out var d) && d.Id == "viking_preptable");
+            SearchField(ui).text = "PREPARACION";
+            Assert.Equal(new[] { prep }, Shown(ui));
+            SearchField(ui).text = "preparacion zzz";
+            Assert.Empty(Shown(ui));
+            SearchField(ui).text = "";
+            Assert.Equal(Buttons(ui), Shown(ui));
+            Assert.True(Buttons(ui).Count > 1);
+        }
+        finally
+        {
+            SearchField(ui).text = "";
+            table.m_selectedCategory = category;
+            WorldcraftPlugin.ShowAll.Value = all;
+            Hud.instance.HidePieceSelection();
+        }
+    }
+
+    [Fact]
+    public void OpeningACategoryQueuesIconsASearchMovesItsPieceToTheFrontAndHeadlessRendersNone()
+    {
+        World.Start();
+        var all = WorldcraftPlugin.ShowAll.Value;
+        var ui = Hud.instance.m_buildUi;
+        var table = World.Player.GetBuildTool();
+        var category = table.m_selectedCategory;
+        var saved = Queue.ToList();
+        var queued = (IDictionary<Piece, LinkedListNode<Piece>>)AccessTools.Field(typeof(WorldcraftPlugin), "queued").GetValue(null);
+        try
+        {
+            WorldcraftPlugin.ShowAll.Value = true;
+            table.m_selectedCategory = Piece.PieceCategory.Misc;
+            Hud.instance.ShowPieceSelection();
+            Queue.Clear();
+            queued.Clear();
+            Tab(ui, Piece.PieceCategory.Crafting);
+            var pieces = Buttons(ui).Select(b => b.Piece).ToList();
+            Assert.Equal(3, pieces.Count);
+            Assert.Equal(pieces, Queue);
+            SearchField(ui).text = Catalogue.Pieces[pieces[2]].Source;
+            Assert.Equal(new[] { pieces[2], pieces[0], pieces[1] }, Queue);
+            Assert.Equal(UnityEngine.Rendering.GraphicsDeviceType.Null, SystemInfo.graphicsDeviceType);
+            Engine.Run(3);
+            Assert.True(Hud.InBuildUi());
+            Assert.Equal(new[] { pieces[2], pieces[0], pieces[1] }, Queue);
+        }
+        finally
+        {
+            SearchField(ui).text = "";
+            Queue.Clear();
+            queued.Clear();
+            foreach (var piece in saved) WorldcraftPlugin.RequestIcon(piece);
+            table.m_selectedCategory = category;
+            WorldcraftPlugin.ShowAll.Value = all;
+            Hud.instance.HidePieceSelection();
+        }
+    }
 }
