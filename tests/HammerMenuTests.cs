@@ -146,4 +146,42 @@ public class HammerMenuTests
             Hud.instance.HidePieceSelection();
         }
     }
+
+    [Fact]
+    public void NonAdminClientSeesNoRuleRowsAndCannotChangeARuleUntilMadeAdmin()
+    {
+        World.Start();
+        var station = WorldcraftPlugin.RequireStation.Value;
+        var ui = Hud.instance.m_buildUi;
+        var client = World.Server.Join();
+        var player = World.Join("Second", 2);
+        try
+        {
+            Hud.instance.ShowPieceSelection();
+            var header = ui.GetComponentInChildren<HammerDrag>().transform;
+            header.Find("Server settings").GetComponent<Button>().onClick.Invoke();
+            var row = header.Find("Server rules/Station");
+            Assert.True(header.Find("Server rules").gameObject.activeSelf);
+            Assert.False(row.gameObject.activeSelf);
+            Assert.Equal(38f, ((RectTransform)header.Find("Server rules")).sizeDelta.y);
+            row.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(station, WorldcraftPlugin.RequireStation.Value);
+
+            World.Server.m_adminList.Add(client.GetUID());
+            Engine.Frame();
+            Assert.True(row.gameObject.activeSelf);
+            row.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(!station, WorldcraftPlugin.RequireStation.Value);
+        }
+        finally
+        {
+            World.Server.m_adminList.Remove(client.GetUID());
+            WorldcraftPlugin.RequireStation.Value = station;
+            Hud.instance.HidePieceSelection();
+            World.Server.Use();
+            Object.Destroy(player.gameObject);
+            Object.Destroy(client.gameObject);
+            Engine.Frame();
+        }
+    }
 }
