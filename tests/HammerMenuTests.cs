@@ -72,4 +72,116 @@ public class HammerMenuTests
             Hud.instance.HidePieceSelection();
         }
     }
+
+    static void Tab(BuildUi ui, Piece.PieceCategory category) => ui.transform.Find("Panel/Tabs/" + category).GetComponent<Button>().onClick.Invoke();
+
+    [Fact]
+    public void SearchFoldsAccentsAndCaseAcrossLanguagesAndEmptyTextListsTheCategoryAgain()
+    {
+        World.Start();
+        var all = WorldcraftPlugin.ShowAll.Value;
+        var ui = Hud.instance.m_buildUi;
+        var table = World.Player.GetBuildTool();
+        var category = table.m_selectedCategory;
+        try
+        {
+            WorldcraftPlugin.ShowAll.Value = true;
+            Hud.instance.ShowPieceSelection();
+            Tab(ui, Piece.PieceCategory.Crafting);
+            Assert.Equal("English", Localization.instance.GetSelectedLanguage());
+            var prep = Buttons(ui).Single(b => Catalogue.Pieces.TryGetValue(b.Piece, out var d) && d.Id == "viking_preptable");
+            SearchField(ui).text = "PREPARACION";
+            Assert.Equal(new[] { prep }, Shown(ui));
+            SearchField(ui).text = "preparacion zzz";
+            Assert.Empty(Shown(ui));
+            SearchField(ui).text = "";
+            Assert.Equal(Buttons(ui), Shown(ui));
+            Assert.True(Buttons(ui).Count > 1);
+        }
+        finally
+        {
+            SearchField(ui).text = "";
+            table.m_selectedCategory = category;
+            WorldcraftPlugin.ShowAll.Value = all;
+            Hud.instance.HidePieceSelection();
+        }
+    }
+
+    [Fact]
+    public void OpeningACategoryQueuesIconsASearchMovesItsPieceToTheFrontAndHeadlessRendersNone()
+    {
+        World.Start();
+        var all = WorldcraftPlugin.ShowAll.Value;
+        var ui = Hud.instance.m_buildUi;
+        var table = World.Player.GetBuildTool();
+        var category = table.m_selectedCategory;
+        var saved = Queue.ToList();
+        var queued = (IDictionary<Piece, LinkedListNode<Piece>>)AccessTools.Field(typeof(WorldcraftPlugin), "queued").GetValue(null);
+        try
+        {
+            WorldcraftPlugin.ShowAll.Value = true;
+            table.m_selectedCategory = Piece.PieceCategory.Misc;
+            Hud.instance.ShowPieceSelection();
+            Queue.Clear();
+            queued.Clear();
+            Tab(ui, Piece.PieceCategory.Crafting);
+            var pieces = Buttons(ui).Select(b => b.Piece).ToList();
+            Assert.Equal(3, pieces.Count);
+            Assert.Equal(pieces, Queue);
+            SearchField(ui).text = Catalogue.Pieces[pieces[2]].Source;
+            Assert.Equal(new[] { pieces[2], pieces[0], pieces[1] }, Queue);
+            Assert.Equal(UnityEngine.Rendering.GraphicsDeviceType.Null, SystemInfo.graphicsDeviceType);
+            Engine.Run(3);
+            Assert.True(Hud.InBuildUi());
+            Assert.Equal(new[] { pieces[2], pieces[0], pieces[1] }, Queue);
+        }
+        finally
+        {
+            SearchField(ui).text = "";
+            Queue.Clear();
+            queued.Clear();
+            foreach (var piece in saved) WorldcraftPlugin.RequestIcon(piece);
+            table.m_selectedCategory = category;
+            WorldcraftPlugin.ShowAll.Value = all;
+            Hud.instance.HidePieceSelection();
+        }
+    }
+
+    [Fact]
+    public void NonAdminClientSeesNoRuleRowsAndCannotChangeARuleUntilMadeAdmin()
+    {
+        World.Start();
+        var station = WorldcraftPlugin.RequireStation.Value;
+        var ui = Hud.instance.m_buildUi;
+        var client = World.Server.Join();
+        var player = World.Join("Second", 2);
+        try
+        {
+            Hud.instance.ShowPieceSelection();
+            var header = ui.GetComponentInChildren<HammerDrag>().transform;
+            header.Find("Server settings").GetComponent<Button>().onClick.Invoke();
+            var row = header.Find("Server rules/Station");
+            Assert.True(header.Find("Server rules").gameObject.activeSelf);
+            Assert.False(row.gameObject.activeSelf);
+            Assert.Equal(38f, ((RectTransform)header.Find("Server rules")).sizeDelta.y);
+            row.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(station, WorldcraftPlugin.RequireStation.Value);
+
+            World.Server.m_adminList.Add(client.GetUID());
+            Engine.Frame();
+            Assert.True(row.gameObject.activeSelf);
+            row.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(!station, WorldcraftPlugin.RequireStation.Value);
+        }
+        finally
+        {
+            World.Server.m_adminList.Remove(client.GetUID());
+            WorldcraftPlugin.RequireStation.Value = station;
+            Hud.instance.HidePieceSelection();
+            World.Server.Use();
+            Object.Destroy(player.gameObject);
+            Object.Destroy(client.gameObject);
+            Engine.Frame();
+        }
+    }
 }
