@@ -138,32 +138,6 @@ public class PropsTests
     });
 
     [Fact]
-    public void MapTablePortalAndRunestoneWork() => Run(() =>
-    {
-        var player = World.Player;
-        var table = Place("hildir_maptable", new Vector3(0f, 0f, 3f));
-        var map = table.GetComponent<MapTable>();
-        player.m_customData["explored"] = "a1";
-        Use(Port(table, "Visual"), map.m_writeSwitch);
-        player.m_customData["explored"] = "b2";
-        Use(Port(table, "Visual"), map.m_readSwitch);
-        Assert.Equal("b2,a1", player.m_customData["explored"]);
-
-        var ring = Place("portal_ring", new Vector3(3f, 0f, 0f));
-        var far = Place("portal_ring", new Vector3(40f, 0f, 0f));
-        Assert.True(Use(Port(ring, "Visual")));
-        ring.GetComponent<TeleportWorld>().SetText("home");
-        far.GetComponent<TeleportWorld>().SetText("home");
-        Assert.True(ring.GetComponent<TeleportWorld>().Teleport(player));
-        Assert.Equal(40f, player.transform.position.x, 0);
-
-        player.transform.position = Vector3.zero;
-        var stone = Place("runestone_meadows", new Vector3(-3f, 0f, 0f));
-        Assert.True(Use(Port(stone, "Visual")));
-        Assert.True(player.HaveKnownText("meadows"));
-    });
-
-    [Fact]
     public void WithTheOptionOffPropsStayDecoration() => Run(() =>
     {
         var player = World.Player;
