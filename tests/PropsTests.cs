@@ -46,6 +46,7 @@ public class PropsTests
     {
         World.Start();
         var player = World.Player;
+        WorldcraftPlugin.FunctionalProps.Value = true;
         try { test(); }
         finally
         {
@@ -138,6 +139,70 @@ public class PropsTests
     });
 
     [Fact]
+    public void FiresBurnFuelGrillsCookTankardsServeAndCasksFerment() => Run(() =>
+    {
+        var player = World.Player;
+        var pit = Place("viking_firepit", new Vector3(2f, 0f, 0f));
+        var fire = pit.GetComponentInChildren<WorldFire>();
+        var wood = Count("Wood");
+        Assert.True(Use(Port(pit, "Visual"), alt: true));
+        Assert.True(fire.Lit);
+        Assert.Equal(wood - 1, Count("Wood"));
+        Assert.True(Use(Port(pit, "Visual")));
+        Assert.False(fire.Lit);
+
+        var grill = Place("viking_cookingstation", new Vector3(-2f, 0f, 0f));
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 1);
+        Assert.True(Use(Port(grill, "Visual")));
+        Assert.Equal(0, Count("RawMeat"));
+        Engine.Run(12, 1f);
+        Assert.True(Use(Port(grill, "Visual")));
+        Assert.Single(Drops("CookedMeat"));
+
+        var tankard = Place("viking_tankard", new Vector3(0f, 0f, 2f));
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadTasty"), 1);
+        Assert.True(Use(Port(tankard, "Visual")));
+        Assert.Equal(0, Count("MeadTasty"));
+
+        var cask = Place("dvergrprops_barrel", new Vector3(0f, 0f, -3f));
+        var fermenter = cask.GetComponent<Fermenter>();
+        Roof(cask.transform.position);
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadBaseTasty"), 1);
+        Assert.True(Use(Port(cask, "Visual")));
+        Engine.Run(3, 1000f);
+        Assert.Equal(Fermenter.Status.Ready, fermenter.GetStatus());
+        Assert.True(Use(Port(cask, "Visual")));
+        Engine.Run(3, 1f);
+        Assert.Equal(4, Drops("MeadTasty").Count());
+    });
+
+    [Fact]
+    public void MapTablePortalAndRunestoneWork() => Run(() =>
+    {
+        var player = World.Player;
+        var table = Place("hildir_maptable", new Vector3(0f, 0f, 3f));
+        var map = table.GetComponent<MapTable>();
+        player.m_customData["explored"] = "a1";
+        Use(Port(table, "Visual"), map.m_writeSwitch);
+        player.m_customData["explored"] = "b2";
+        Use(Port(table, "Visual"), map.m_readSwitch);
+        Assert.Equal("b2,a1", player.m_customData["explored"]);
+
+        var ring = Place("portal_ring", new Vector3(3f, 0f, 0f));
+        var far = Place("portal_ring", new Vector3(40f, 0f, 0f));
+        Assert.True(Use(Port(ring, "Visual")));
+        ring.GetComponent<TeleportWorld>().SetText("home");
+        far.GetComponent<TeleportWorld>().SetText("home");
+        Assert.True(ring.GetComponent<TeleportWorld>().Teleport(player));
+        Assert.Equal(40f, player.transform.position.x, 0);
+
+        player.transform.position = Vector3.zero;
+        var stone = Place("runestone_meadows", new Vector3(-3f, 0f, 0f));
+        Assert.True(Use(Port(stone, "Visual")));
+        Assert.True(player.HaveKnownText("meadows"));
+    });
+
+    [Fact]
     public void WithTheOptionOffPropsStayDecoration() => Run(() =>
     {
         var player = World.Player;
@@ -145,10 +210,11 @@ public class PropsTests
         var pit = Place("viking_firepit", new Vector3(2f, 0f, 0f));
         var tankard = Place("viking_tankard", new Vector3(0f, 0f, 2f));
         var bench = Place("viking_bench", new Vector3(-1f, 0f, 0f));
+        var wood = Count("Wood");
         WorldcraftPlugin.FunctionalProps.Value = false;
         Assert.False(Use(Port(pit, "Visual")));
         Assert.False(Use(Port(tankard, "Visual")));
-        Assert.Equal(50, Count("Wood"));
+        Assert.Equal(wood, Count("Wood"));
         Assert.Equal(1, Count("MeadTasty"));
         Assert.False(pit.GetComponentInChildren<WorldFire>().Lit);
         // A piece named as a seat routes its seats always, so the bench still seats.
