@@ -167,13 +167,21 @@ public class PropsTests
         var cask = Place("dvergrprops_barrel", new Vector3(0f, 0f, -3f));
         var fermenter = cask.GetComponent<Fermenter>();
         Roof(cask.transform.position);
+        var legacy = new Inventory("", null, 3, 2);
+        legacy.AddItem(ObjectDB.instance.GetItemPrefab("MeadTasty"), 2);
+        var package = new ZPackage();
+        legacy.Save(package);
+        cask.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, package.GetArray());
+        Assert.True(Use(Port(cask, "Visual"), alt: true));
+        Assert.False(Use(Port(cask, "Visual"), alt: true));
+        Assert.Equal(2, Drops("MeadTasty").Sum(d => d.m_itemData.m_stack));
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadBaseTasty"), 1);
         Assert.True(Use(Port(cask, "Visual")));
         Engine.Run(3, 1000f);
         Assert.Equal(Fermenter.Status.Ready, fermenter.GetStatus());
         Assert.True(Use(Port(cask, "Visual")));
         Engine.Run(3, 1f);
-        Assert.Equal(4, Drops("MeadTasty").Count());
+        Assert.Equal(6, Drops("MeadTasty").Sum(d => d.m_itemData.m_stack));
     });
 
     [Fact]
