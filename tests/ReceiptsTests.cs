@@ -21,26 +21,15 @@ public class ReceiptsTests
         Engine.Frame();
     }
 
-    [Fact]
-    public void RemovingAPieceRefundsWhatWasPaidEvenAfterTheCostChanges()
+    /// <summary>Runs a receipt test in the world, then takes back the wood it gained and clears what it made and dropped.</summary>
+    static void Run(System.Action<Player, Piece, List<GameObject>> test)
     {
         World.Start();
         var player = World.Player;
         var bench = Catalogue.Entries.First(p => Catalogue.Pieces[p].Id == "viking_bench");
-        var made = new List<GameObject> { PlacementRulesTests.Ready(player, bench) };
-        WorldcraftPlugin.RequireStation.Value = false;
+        var made = new List<GameObject>();
         int wood = player.GetInventory().CountItems("$item_wood");
-        try
-        {
-            var placed = PlacementRulesTests.Click(player, Target).Single();
-            made.Add(placed.gameObject);
-            Assert.Equal(wood - 4, player.GetInventory().CountItems("$item_wood"));
-            Assert.Equal("Wood:4", placed.GetComponent<ZNetView>().GetZDO().GetString(BuildReceipts.Key));
-            bench.m_resources[0].m_amount = 9;
-            Remove(player, placed);
-            Assert.False(placed);
-            Assert.Equal(4, Dropped("Wood"));
-        }
+        try { test(player, bench, made); }
         finally
         {
             bench.m_resources[0].m_amount = 4;
@@ -52,91 +41,73 @@ public class ReceiptsTests
     }
 
     [Fact]
-    public void PiecesWithoutAReceiptRefundTheirLegacyCostOnce()
+    public void RemovingAPieceRefundsWhatWasPaidEvenAfterTheCostChanges() => Run((player, bench, made) =>
     {
-        World.Start();
-        var player = World.Player;
-        var made = new List<GameObject>();
-        try
-        {
-            var legacy = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
-            made.Add(legacy.gameObject);
-            legacy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
-            legacy.DropResources();
-            Assert.Equal(2, Dropped("Wood"));
-            legacy.DropResources();
-            Assert.Equal(2, Dropped("Wood"));
-        }
-        finally
-        {
-            made.AddRange(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.Contains("(Clone)")).Select(d => d.gameObject));
-            foreach (var o in made) Object.Destroy(o);
-            Engine.Frame();
-        }
-    }
-
-    [Fact]
-    public void TheHammerDismantlesOwnBuildsAwayFromTheStationButWorldPiecesOnlyBesideIt()
-    {
-        World.Start();
-        var player = World.Player;
-        var bench = Catalogue.Entries.First(p => Catalogue.Pieces[p].Id == "viking_bench");
-        var made = new List<GameObject> { PlacementRulesTests.Ready(player, bench), World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f)) };
+        made.Add(PlacementRulesTests.Ready(player, bench));
+        WorldcraftPlugin.RequireStation.Value = false;
         int wood = player.GetInventory().CountItems("$item_wood");
-        try
-        {
-            var placed = PlacementRulesTests.Click(player, Target).Single();
-            Object.Destroy(made[1]);
-            Engine.Frame();
-            Remove(player, placed);
-            Assert.False(placed);
-            Assert.Equal(4, Dropped("Wood"));
-            // A catalogue piece the world spawned has no creator: the game's own rules and drop apply.
-            var spawned = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
-            made.Add(spawned.gameObject);
-            Remove(player, spawned);
-            Assert.True(spawned);
-            Assert.Equal(Localization.instance.Localize("$msg_missingstation"), MessageHud.instance.LastMessage);
-            made.Add(World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f)));
-            Remove(player, spawned);
-            Assert.False(spawned);
-            Assert.Equal(4 + 1, Dropped("Wood"));
-        }
-        finally
-        {
-            player.GetInventory().RemoveItem("$item_wood", player.GetInventory().CountItems("$item_wood") - wood);
-            made.AddRange(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.transform.parent == null && d.name.Contains("(Clone)")).Select(d => d.gameObject));
-            PlacementRulesTests.Clear(player, bench, made);
-        }
-    }
+        var placed = PlacementRulesTests.Click(player, Target).Single();
+        made.Add(placed.gameObject);
+        Assert.Equal(wood - 4, player.GetInventory().CountItems("$item_wood"));
+        Assert.Equal("Wood:4", placed.GetComponent<ZNetView>().GetZDO().GetString(BuildReceipts.Key));
+        bench.m_resources[0].m_amount = 9;
+        Remove(player, placed);
+        Assert.False(placed);
+        Assert.Equal(4, Dropped("Wood"));
+    });
 
     [Fact]
-    public void ForeignAndUnlistedPiecesRefundTheirDesignCostOrTheGamesDrop()
+    public void PiecesWithoutAReceiptRefundTheirLegacyCostOnce() => Run((player, bench, made) =>
     {
-        World.Start();
-        var made = new List<GameObject>();
-        try
-        {
-            // Another player's bed with no receipt and no legacy row gives back the design's cost.
-            var bed = World.Spawn("ZFWC_viking_bed", Target).GetComponent<Piece>();
-            made.Add(bed.gameObject);
-            bed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
-            bed.DropResources();
-            Assert.Equal(8, Dropped("Wood"));
-            Assert.Equal(2, Dropped("LeatherScraps"));
-            // A piece outside the catalogue keeps the game's drop.
-            var wall = World.Spawn("wood_wall", Target).GetComponent<Piece>();
-            made.Add(wall.gameObject);
-            wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
-            wall.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), m_amount = 3, m_recover = true } };
-            wall.DropResources();
-            Assert.Equal(3, Dropped("Stone"));
-        }
-        finally
-        {
-            made.AddRange(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.transform.parent == null && d.name.Contains("(Clone)")).Select(d => d.gameObject));
-            foreach (var o in made) Object.Destroy(o);
-            Engine.Frame();
-        }
-    }
+        var legacy = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
+        made.Add(legacy.gameObject);
+        legacy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        legacy.DropResources();
+        Assert.Equal(2, Dropped("Wood"));
+        legacy.DropResources();
+        Assert.Equal(2, Dropped("Wood"));
+    });
+
+    [Fact]
+    public void TheHammerDismantlesOwnBuildsAwayFromTheStationButWorldPiecesOnlyBesideIt() => Run((player, bench, made) =>
+    {
+        made.Add(PlacementRulesTests.Ready(player, bench));
+        var station = World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f));
+        made.Add(station);
+        var placed = PlacementRulesTests.Click(player, Target).Single();
+        Object.Destroy(station);
+        Engine.Frame();
+        Remove(player, placed);
+        Assert.False(placed);
+        Assert.Equal(4, Dropped("Wood"));
+        // A catalogue piece the world spawned has no creator: the game's own rules and drop apply.
+        var spawned = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
+        made.Add(spawned.gameObject);
+        Remove(player, spawned);
+        Assert.True(spawned);
+        Assert.Equal(Localization.instance.Localize("$msg_missingstation"), MessageHud.instance.LastMessage);
+        made.Add(World.Spawn("piece_workbench", new Vector3(-3f, 0f, 0f)));
+        Remove(player, spawned);
+        Assert.False(spawned);
+        Assert.Equal(4 + 1, Dropped("Wood"));
+    });
+
+    [Fact]
+    public void ForeignAndUnlistedPiecesRefundTheirDesignCostOrTheGamesDrop() => Run((player, bench, made) =>
+    {
+        // Another player's bed with no receipt and no legacy row gives back the design's cost.
+        var bed = World.Spawn("ZFWC_viking_bed", Target).GetComponent<Piece>();
+        made.Add(bed.gameObject);
+        bed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        bed.DropResources();
+        Assert.Equal(8, Dropped("Wood"));
+        Assert.Equal(2, Dropped("LeatherScraps"));
+        // A piece outside the catalogue keeps the game's drop.
+        var wall = World.Spawn("wood_wall", Target).GetComponent<Piece>();
+        made.Add(wall.gameObject);
+        wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        wall.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), m_amount = 3, m_recover = true } };
+        wall.DropResources();
+        Assert.Equal(3, Dropped("Stone"));
+    });
 }
