@@ -150,6 +150,10 @@ public class PropsTests
         Assert.Equal(wood - 1, Count("Wood"));
         Assert.True(Use(Port(pit, "Visual")));
         Assert.False(fire.Lit);
+        for (var i = 1; i < fire.MaxFuel; i++) Assert.True(Use(Port(pit, "Visual"), alt: true));
+        Assert.False(Use(Port(pit, "Visual"), alt: true));
+        Assert.Equal("$msg_cantaddmore", MessageHud.instance.LastMessage);
+        Assert.Equal(wood - fire.MaxFuel, Count("Wood"));
 
         var grill = Place("viking_cookingstation", new Vector3(-2f, 0f, 0f));
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 1);
