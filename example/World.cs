@@ -130,7 +130,7 @@ public static class World
         // The templates' settings and the native parts of the sources that the fixtures copy.
         GameObject Get(string name) => list.First(p => p.name == name);
         ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>();
-        GameObject Child(GameObject parent, string name) { var child = new GameObject(name); child.transform.SetParent(parent.transform, false); return child; }
+        GameObject Child(GameObject parent, string name) => FixtureBuilder.Child(parent.transform, name).gameObject;
         Get("fire_pit").GetComponent<Fireplace>().m_fuelItem = Item("Wood");
         var grill = Get("piece_cookingstation").GetComponent<CookingStation>();
         grill.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat") });

@@ -40,6 +40,15 @@ public class ReceiptsTests
         }
     }
 
+    /// <summary>Spawns the prefab at the target as a piece another player built, with no receipt.</summary>
+    static Piece Foreign(string prefab, List<GameObject> made)
+    {
+        var piece = World.Spawn(prefab, Target).GetComponent<Piece>();
+        made.Add(piece.gameObject);
+        piece.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        return piece;
+    }
+
     [Fact]
     public void RemovingAPieceRefundsWhatWasPaidEvenAfterTheCostChanges() => Run((player, bench, made) =>
     {
@@ -59,9 +68,7 @@ public class ReceiptsTests
     [Fact]
     public void PiecesWithoutAReceiptRefundTheirLegacyCostOnce() => Run((player, bench, made) =>
     {
-        var legacy = World.Spawn("ZFWC_viking_bench", Target).GetComponent<Piece>();
-        made.Add(legacy.gameObject);
-        legacy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        var legacy = Foreign("ZFWC_viking_bench", made);
         legacy.DropResources();
         Assert.Equal(2, Dropped("Wood"));
         legacy.DropResources();
@@ -96,16 +103,12 @@ public class ReceiptsTests
     public void ForeignAndUnlistedPiecesRefundTheirDesignCostOrTheGamesDrop() => Run((player, bench, made) =>
     {
         // Another player's bed with no receipt and no legacy row gives back the design's cost.
-        var bed = World.Spawn("ZFWC_viking_bed", Target).GetComponent<Piece>();
-        made.Add(bed.gameObject);
-        bed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        var bed = Foreign("ZFWC_viking_bed", made);
         bed.DropResources();
         Assert.Equal(8, Dropped("Wood"));
         Assert.Equal(2, Dropped("LeatherScraps"));
         // A piece outside the catalogue keeps the game's drop.
-        var wall = World.Spawn("wood_wall", Target).GetComponent<Piece>();
-        made.Add(wall.gameObject);
-        wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        var wall = Foreign("wood_wall", made);
         wall.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), m_amount = 3, m_recover = true } };
         wall.DropResources();
         Assert.Equal(3, Dropped("Stone"));
