@@ -117,6 +117,23 @@ public class HammerMenuTests
     });
 
     [Fact]
+    public void EachCategoryTabKeepsItsOwnScroll() => Run((ui, table) =>
+    {
+        var scroll = AccessTools.FieldRefAccess<BuildUi, ScrollRect>("m_pieceScrollRect")(ui);
+        Hud.instance.ShowPieceSelection();
+        Tab(ui, Piece.PieceCategory.Furniture);
+        Engine.Frame();
+        scroll.verticalNormalizedPosition = 0.35f;
+        Tab(ui, Piece.PieceCategory.BuildingStonecutter);
+        Engine.Frame();
+        Assert.Equal(1f, scroll.verticalNormalizedPosition);
+        scroll.verticalNormalizedPosition = 0.8f;
+        Tab(ui, Piece.PieceCategory.Furniture);
+        Engine.Frame();
+        Assert.Equal(0.35f, scroll.verticalNormalizedPosition);
+    });
+
+    [Fact]
     public void NonAdminClientSeesNoRuleRowsAndCannotChangeARuleUntilMadeAdmin()
     {
         World.Start();

@@ -142,14 +142,13 @@ public class BuildUi : MonoBehaviour
         RefreshPieces();
     }
 
-    /// <summary>Shows another category tab.</summary>
+    /// <summary>Shows another category tab through OpenBuildMenu.</summary>
     public void SetCategory(int category)
     {
         PieceTable table = Table;
         if (!table) return;
         table.m_selectedCategory = (Piece.PieceCategory)category;
-        m_currentPieceList = category;
-        RefreshPieces();
+        OpenBuildMenu();
     }
 
     /// <summary>Filters by a usage tag (bit index, -1 for all). Clears the search; the list refreshes next frame.</summary>
