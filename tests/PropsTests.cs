@@ -46,11 +46,12 @@ public class PropsTests
     {
         World.Start();
         var player = World.Player;
+        var functional = WorldcraftPlugin.FunctionalProps.Value;
         WorldcraftPlugin.FunctionalProps.Value = true;
         try { test(); }
         finally
         {
-            WorldcraftPlugin.FunctionalProps.Value = true;
+            WorldcraftPlugin.FunctionalProps.Value = functional;
             player.AttachStop();
             player.transform.position = Vector3.zero;
             foreach (var name in World.Provisions) player.GetInventory().RemoveItem("$item_" + name.ToLowerInvariant(), 50);
