@@ -155,7 +155,9 @@ internal static class FixtureBuilder
         // Ties the child inventory to the piece's own ZNetView rather than to the child that holds
         // it.
         own.m_rootObjectOverride = root.GetComponent<ZNetView>();
-        Route(target, own);
+        // Keeps a bed, fire or door routed to the same copy beside the chest.
+        var earlier = target.GetComponent<FixturePort>()?.Choices ?? Array.Empty<MonoBehaviour>();
+        Route(target, own).Choices = earlier.Append(own).ToArray();
     }
 
     private static void Wagon(GameObject root, Transform visual, ref int fixture)

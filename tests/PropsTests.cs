@@ -42,6 +42,32 @@ public class PropsTests
     static IEnumerable<ItemDrop> Drops(string item) => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
         .Where(d => d.transform.parent == null && d.m_itemData.m_dropPrefab.name == item);
 
+    /// <summary>An inactive source model made here: a box mesh on the root or on a named child.</summary>
+    GameObject Model(string name, string child = null)
+    {
+        var source = new GameObject(name);
+        source.SetActive(false);
+        made.Add(source);
+        var part = child == null ? source : FixtureBuilder.Child(source.transform, child).gameObject;
+        part.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
+        part.AddComponent<MeshRenderer>();
+        return source;
+    }
+
+    /// <summary>A template built from a source as Catalogue.Register builds a row, and one placed copy of it.</summary>
+    GameObject Build(string id, string family, Piece.UsageTagFlags tags, GameObject source)
+    {
+        var template = Replica.Create(new Design { Id = id, Child = "", Family = family, Tags = tags, Station = "piece_workbench",
+                Source = source.name, Cost = new[] { new KeyValuePair<string, int>("Wood", 1) } }, source,
+            new[] { new Piece.Requirement { m_resItem = Catalogue.Named("Wood").GetComponent<ItemDrop>(), m_amount = 1 } },
+            Catalogue.Named("piece_workbench").GetComponent<CraftingStation>());
+        made.Add(template);
+        var piece = UnityEngine.Object.Instantiate(template, new Vector3(0f, 0f, 3f), Quaternion.identity);
+        made.Add(piece);
+        Engine.Frame();
+        return piece;
+    }
+
     void Run(Action test)
     {
         World.Start();
@@ -232,5 +258,21 @@ public class PropsTests
         Assert.False(pit.GetComponentInChildren<WorldFire>().Lit);
         // A piece named as a seat routes its seats always, so the bench still seats.
         Assert.True(Use(bench.GetComponentsInChildren<Chair>().First().GetComponentInChildren<FixturePort>()));
+    });
+
+    [Fact]
+    public void AFulingChestBesideABedLeavesTheBedInReach() => Run(() =>
+    {
+        var source = Model("fuling_hut", "goblin_bed");
+        var part = source.transform.Find("goblin_bed").gameObject;
+        part.AddComponent<Bed>();
+        part.AddComponent<Container>();
+        var hut = Build("fuling_hut", "fuling", Piece.UsageTagFlags.Decorative, source);
+        Roof(hut.transform.position);
+        var port = Port(hut, "goblin_bed");
+        Assert.True(Use(port, port.GetComponentInChildren<Container>()));
+        var berth = hut.GetComponentInChildren<WorldBerth>();
+        Use(port, berth);
+        Assert.Equal(World.Player.GetPlayerID(), berth.Owner);
     });
 }
