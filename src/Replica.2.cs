@@ -127,7 +127,7 @@ internal sealed class Replica
             Light light = Child(visual, "Light").gameObject.AddComponent<Light>();
             // The light sits 20% of the height below the top. Example: bounds y from 0 to 2.5 put
             // it at y 2.0.
-            light.transform.localPosition = new Vector3(bounds.center.x, bounds.max.y - bounds.size.y * .2f, bounds.center.z);
+            light.transform.position = root.transform.TransformPoint(new Vector3(bounds.center.x, bounds.max.y - bounds.size.y * .2f, bounds.center.z));
             light.type = LightType.Point;
             light.color = design.Id.Contains("blue") ? new Color(.42f, .68f, 1f) : design.Id.Contains("green") ? new Color(.48f, 1f, .48f) : new Color(1f, .65f, .32f);
             light.range = 9f;

@@ -130,9 +130,9 @@ internal sealed class Replica
         AddHammerSurfaces();
         if (lit && !hasLight)
         {
-            // Only when no point light was copied; it sits at the bounds centre, one fifth of the
-            // height below the top.
-            Light light = Child(visual, "Light").gameObject.AddComponent<Light>(); light.transform.localPosition = new(bounds.center.x, bounds.max.y - bounds.size.y * .2f, bounds.center.z);
+            // Only when no point light was copied; it sits at the root-space bounds centre, one
+            // fifth of the height below the top.
+            Light light = Child(visual, "Light").gameObject.AddComponent<Light>(); light.transform.position = root.transform.TransformPoint(new(bounds.center.x, bounds.max.y - bounds.size.y * .2f, bounds.center.z));
             // Colour comes from the id: blue, green, otherwise a warm orange.
             light.type = LightType.Point; light.color = design.Id.Contains("blue") ? new(.42f, .68f, 1f) : design.Id.Contains("green") ? new(.48f, 1f, .48f) : new(1f, .65f, .32f); light.range = 9; light.intensity = 1.6f;
         }

@@ -275,4 +275,16 @@ public class PropsTests
         Use(port, berth);
         Assert.Equal(World.Player.GetPlayerID(), berth.Owner);
     });
+
+    [Fact]
+    public void AnAddedLightSitsOnAReanchoredScaledModel() => Run(() =>
+    {
+        var source = Model("lamp", "glass");
+        source.transform.localScale = Vector3.one * 2f;
+        source.transform.Find("glass").localPosition = new Vector3(3f, 0f, 0f);
+        var lamp = Build("lamp", "viking", Piece.UsageTagFlags.Lit, source);
+        var light = lamp.GetComponentsInChildren<Light>().Single(l => l.name == "Light");
+        // The model spans 5..7 on x and 0..2 on y, and is moved onto its anchor at (6, 0, 0).
+        Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 0f), lamp.transform.InverseTransformPoint(light.transform.position)) < 0.001f);
+    });
 }
