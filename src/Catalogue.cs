@@ -105,9 +105,10 @@ internal static class Catalogue
 					d.BuildStation = station;
 					created = Replica.Create(d, model, requirements, station);
 					var piece = created.GetComponent<Piece>();
+					// A repeated token throws here, before the piece is listed.
+					ByToken.Add(piece.m_name, d);
 					Pieces.Add(piece, d);
 					Entries.Add(piece);
-					ByToken.Add(piece.m_name, d);
 					// Arrays hash by reference, so Costs matches only these exact array instances.
 					Costs.Add(requirements);
 				} catch (Exception error) {
