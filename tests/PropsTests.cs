@@ -42,13 +42,13 @@ public class PropsTests
     static IEnumerable<ItemDrop> Drops(string item) => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
         .Where(d => d.transform.parent == null && d.m_itemData.m_dropPrefab.name == item);
 
-    /// <summary>An inactive source model made here: a box mesh on the root or on a named child.</summary>
-    GameObject Model(string name, string child = null)
+    /// <summary>An inactive source model made here, with a box mesh on a named child.</summary>
+    GameObject Model(string name, string child)
     {
         var source = new GameObject(name);
         source.SetActive(false);
         made.Add(source);
-        var part = child == null ? source : FixtureBuilder.Child(source.transform, child).gameObject;
+        var part = FixtureBuilder.Child(source.transform, child).gameObject;
         part.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
         part.AddComponent<MeshRenderer>();
         return source;
