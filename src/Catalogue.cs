@@ -34,15 +34,15 @@ internal sealed class Design
 			reader.ReadLine();
 			string line;
 			while ((line = reader.ReadLine()) != null) {
-				var v = line.Split('\t');
+				var columns = line.Split('\t');
 				// A bad row throws out of the enumeration itself, so it ends the whole read
 				// instead of being skipped like a failed design.
-				if (v.Length != 11 || !AssetID.TryParse(v[1], out var asset)) throw new InvalidDataException(line);
-				yield return new Design { Id = v[0], Asset = asset, Child = v[2], Family = v[3], Gate = v[4],
-					Tags = (Piece.UsageTagFlags)Enum.Parse(typeof(Piece.UsageTagFlags), v[5]),
-					Cost = v[6].Split(',').Select(CostEntry).ToArray(),
-					Station = v[7], English = v[8], French = v[9],
-					Source = Path.GetFileNameWithoutExtension(v[10]) };
+				if (columns.Length != 11 || !AssetID.TryParse(columns[1], out var asset)) throw new InvalidDataException(line);
+				yield return new Design { Id = columns[0], Asset = asset, Child = columns[2], Family = columns[3], Gate = columns[4],
+					Tags = (Piece.UsageTagFlags)Enum.Parse(typeof(Piece.UsageTagFlags), columns[5]),
+					Cost = columns[6].Split(',').Select(CostEntry).ToArray(),
+					Station = columns[7], English = columns[8], French = columns[9],
+					Source = Path.GetFileNameWithoutExtension(columns[10]) };
 			}
 		}
 	}
@@ -61,7 +61,7 @@ internal static class Catalogue
 
 	internal static GameObject Named(string name) {
 		// The truthiness check ignores cache entries whose Unity object has been destroyed.
-		if (named.TryGetValue(name, out var v) && v) return v;
+		if (named.TryGetValue(name, out var cached) && cached) return cached;
 		GameObject result = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
 		if (!result && ZNetScene.instance) result = ZNetScene.instance.GetPrefab(name);
 		if (!result) result = PrefabManager.Instance.GetPrefab(name);
@@ -124,13 +124,13 @@ internal static class Catalogue
 		}
 		// Existing prefab names are collected as stable hashes, so repeated calls or name clashes
 		// never add a prefab twice.
-		var scene_seen = new HashSet<int>(scene.m_prefabs.Concat(scene.m_nonNetViewPrefabs).Where(o => o)
+		var seen = new HashSet<int>(scene.m_prefabs.Concat(scene.m_nonNetViewPrefabs).Where(o => o)
 			.Select(o => o.name.GetStableHashCode()));
 		foreach (var entry in Entries) {
-			var o = entry.gameObject;
-			if (scene_seen.Add(o.name.GetStableHashCode())) scene.m_prefabs.Add(o);
+			var prefab = entry.gameObject;
+			if (seen.Add(prefab.name.GetStableHashCode())) scene.m_prefabs.Add(prefab);
 			// The Contains check keeps the hammer list free of duplicates across calls.
-			if (!Hammer.m_pieces.Contains(o)) Hammer.m_pieces.Add(o);
+			if (!Hammer.m_pieces.Contains(prefab)) Hammer.m_pieces.Add(prefab);
 		}
 	}
 }

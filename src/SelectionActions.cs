@@ -321,7 +321,7 @@ namespace Ellavex.Worldcraft
             {
                 var player = Player.m_localPlayer;
                 if (!player || player.IsDead() || !HammerMenu.IsHammer) return;
-                var player_id = player.GetPlayerID();
+                var playerId = player.GetPlayerID();
                 var remove = packet.ReadBool();
                 var delta = packet.ReadVector3();
                 count = packet.ReadInt();
@@ -356,7 +356,7 @@ namespace Ellavex.Worldcraft
                     // The source, and for moves the destination, must pass the ward test. With
                     // placement restricted, neither may be in a no-build location. Removal checks
                     // only the source.
-                    if (!Access(piece, source, player_id) || !remove && !Access(piece, destination, player_id) ||
+                    if (!Access(piece, source, playerId) || !remove && !Access(piece, destination, playerId) ||
                         WorldcraftPlugin.RestrictPlacement.Value && (Location.IsInsideNoBuildLocation(source) || !remove && Location.IsInsideNoBuildLocation(destination))) return;
                     reason = "crafting station: " + piece.name;
                     // With stations required, a station of the piece's kind must be in range of
