@@ -53,7 +53,7 @@ internal sealed class Replica
     private Replica(Design design)
     {
         this.design = design;
-        root = new($"{design.PrefabName}");
+        root = new(design.PrefabName);
         root.transform.SetParent(WorldcraftPlugin.Templates, false);
         root.layer = layer;
         visual = Child(root.transform, "Visual");
@@ -63,11 +63,11 @@ internal sealed class Replica
 
     internal static GameObject Create(Design d, GameObject source, Piece.Requirement[] requirements, CraftingStation station)
     {
-        Replica b = new(d);
+        Replica replica = new(d);
         // A failed build destroys the half-built root so no partial template stays under
         // Templates, then the exception is rethrown.
-        try { b.Build(source, requirements, station); return b.root; }
-        catch { Object.Destroy(b.root); throw; }
+        try { replica.Build(source, requirements, station); return replica.root; }
+        catch { Object.Destroy(replica.root); throw; }
     }
 
     private void Build(GameObject source, Piece.Requirement[] requirements, CraftingStation station)
@@ -160,9 +160,8 @@ internal sealed class Replica
         piece.m_icon = sourcePiece && sourcePiece.m_icon ? sourcePiece.m_icon : requirements[0].m_resItem.m_itemData.GetIcon();
         WearNTear.MaterialType material = Material();
         // Effects are borrowed from the wood wall for Wood and HardWood and from the stone wall
-        // otherwise; the variable is named wood in both cases. If the catalogue lacks the prefab,
-        // no effects are copied.
-        Piece wood = Catalogue.Named(material is WearNTear.MaterialType.Wood or WearNTear.MaterialType.HardWood ? "wood_wall" : "stone_wall_2x1")?.GetComponent<Piece>(); if (wood) piece.m_placeEffect = wood.m_placeEffect;
+        // otherwise. If the catalogue lacks the prefab, no effects are copied.
+        Piece wall = Catalogue.Named(material is WearNTear.MaterialType.Wood or WearNTear.MaterialType.HardWood ? "wood_wall" : "stone_wall_2x1")?.GetComponent<Piece>(); if (wall) piece.m_placeEffect = wall.m_placeEffect;
         WearNTear health = root.AddComponent<WearNTear>();
         health.m_materialType = material;
         // Only plain Wood gets 400; every other material, HardWood included, gets 900.
@@ -171,10 +170,10 @@ internal sealed class Replica
         // Roof wear applies only to wood building pieces that are not roofs.
         health.m_noRoofWear = !Has(Piece.UsageTagFlags.Building) || Has(Piece.UsageTagFlags.Roof) || material != WearNTear.MaterialType.Wood;
         health.m_burnable = material is WearNTear.MaterialType.Wood or WearNTear.MaterialType.HardWood;
-        if (wood && wood.TryGetComponent(out WearNTear woodHealth))
+        if (wall && wall.TryGetComponent(out WearNTear wallHealth))
         {
-            health.m_hitEffect = woodHealth.m_hitEffect;
-            health.m_destroyedEffect = woodHealth.m_destroyedEffect;
+            health.m_hitEffect = wallHealth.m_hitEffect;
+            health.m_destroyedEffect = wallHealth.m_destroyedEffect;
         }
         if (Has(Piece.UsageTagFlags.Roof))
         {
@@ -283,8 +282,8 @@ internal sealed class Replica
             ((src.GetComponent<MeshFilter>()?.sharedMesh) ?? (r as SkinnedMeshRenderer)?.sharedMesh) is { } mesh)
         {
             dst.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer rr = dst.gameObject.AddComponent<MeshRenderer>();
-            rr.sharedMaterials = r.sharedMaterials; rr.shadowCastingMode = r.shadowCastingMode; rr.receiveShadows = r.receiveShadows;
+            MeshRenderer copy = dst.gameObject.AddComponent<MeshRenderer>();
+            copy.sharedMaterials = r.sharedMaterials; copy.shadowCastingMode = r.shadowCastingMode; copy.receiveShadows = r.receiveShadows;
             Bounds b = mesh.bounds;
             // All eight mesh-bounds corners go through the node's transform into root space. The
             // first corner seeds the bounds, so the default box at the origin is never included.
@@ -316,8 +315,8 @@ internal sealed class Replica
         // 4–16.
         if (lit && src.TryGetComponent(out Light light) && light.type == LightType.Point && !hasLight)
         {
-            Light d = dst.gameObject.AddComponent<Light>();
-            d.type = LightType.Point; d.color = light.color; d.intensity = Mathf.Max(1f, light.intensity); d.range = Mathf.Clamp(light.range, 4f, 16f);
+            Light copy = dst.gameObject.AddComponent<Light>();
+            copy.type = LightType.Point; copy.color = light.color; copy.intensity = Mathf.Max(1f, light.intensity); copy.range = Mathf.Clamp(light.range, 4f, 16f);
             hasLight = true;
         }
         foreach (Transform child in src)
@@ -358,9 +357,9 @@ internal sealed class Replica
         {
                 // Barrels and kegs take their storage settings from the barrel chest, other
                 // storage from the wood chest.
-                string comfortSource = design.Id.Contains("barrel") || design.Id.EndsWith("_keg", System.StringComparison.Ordinal) ? "piece_chest_barrel" : "piece_chest_wood";
-                if (design.Id == "prop_chest_warderobe") comfortSource = "piece_chest_warderobe";
-                FixtureBuilder.Storage(root, comfortSource, piece.m_name);
+                string storageSource = design.Id.Contains("barrel") || design.Id.EndsWith("_keg", System.StringComparison.Ordinal) ? "piece_chest_barrel" : "piece_chest_wood";
+                if (design.Id == "prop_chest_warderobe") storageSource = "piece_chest_warderobe";
+                FixtureBuilder.Storage(root, storageSource, piece.m_name);
         }
             if (Has(Piece.UsageTagFlags.Door)) root.AddComponent<ReplicaDoor>().Configure(visual, design.Id);
         // Decorative crafting props and the map table get no station behaviour.
