@@ -11,10 +11,10 @@ internal static class FixtureBuilder
 {
     internal static Transform Child(Transform parent, string name)
     {
-        var c = new GameObject(name).transform;
-        c.SetParent(parent, false);
-        c.gameObject.layer = parent.gameObject.layer;
-        return c;
+        var child = new GameObject(name).transform;
+        child.SetParent(parent, false);
+        child.gameObject.layer = parent.gameObject.layer;
+        return child;
     }
 
     /// <summary>
@@ -24,24 +24,24 @@ internal static class FixtureBuilder
     internal static Bounds ModelBounds(Transform local)
     {
         var bounds = new Bounds();
-        var first = false;
+        var seeded = false;
         foreach (var filter in local.GetComponentsInChildren<MeshFilter>(true))
         {
             if (!filter.sharedMesh) continue;
-            var mb = filter.sharedMesh.bounds;
+            var meshBounds = filter.sharedMesh.bounds;
             for (var i = 0; i < 8; i++)
             {
                 // Bit 0, 1 and 2 of i pick the sign on x, y and z, so the eight values visit every
                 // corner of the mesh box; i = 5 gives (+1, -1, +1).
                 var sign = new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1);
-                var point = local.InverseTransformPoint(filter.transform.TransformPoint(mb.center + Vector3.Scale(mb.extents, sign)));
+                var point = local.InverseTransformPoint(filter.transform.TransformPoint(meshBounds.center + Vector3.Scale(meshBounds.extents, sign)));
                 // The first corner seeds the box, so a default Bounds at the origin is never
                 // merged in. With no meshes the result stays an empty box at the local origin.
-                if (first) bounds.Encapsulate(point);
+                if (seeded) bounds.Encapsulate(point);
                 else
                 {
                     bounds = new Bounds(point, Vector3.zero);
-                    first = true;
+                    seeded = true;
                 }
             }
         }
@@ -177,11 +177,11 @@ internal static class FixtureBuilder
             // the right.
             var berth = Child(visual, $"Wagon berth {(side < 0 ? 1 : 2)}");
             berth.localPosition = new Vector3(side, 1.42f, 0.72f);
-            var flat = berth.gameObject.AddComponent<WorldBerth>();
-            flat.Slot = ++fixture;
-            flat.Roof = cover;
-            flat.Exit = Child(visual, $"Side step {(side < 0 ? 1 : 2)}");
-            flat.Exit.localPosition = new Vector3(-2.42f, 1.55f, side < 0 ? 0.54f : 1.31f);
+            var claim = berth.gameObject.AddComponent<WorldBerth>();
+            claim.Slot = ++fixture;
+            claim.Roof = cover;
+            claim.Exit = Child(visual, $"Side step {(side < 0 ? 1 : 2)}");
+            claim.Exit.localPosition = new Vector3(-2.42f, 1.55f, side < 0 ? 0.54f : 1.31f);
             var bed = berth.gameObject.AddComponent<Bed>();
             bed.m_spawnPoint = berth;
             var seat = Child(visual, $"Bed at the door {(side < 0 ? 1 : 2)}");
@@ -206,26 +206,26 @@ internal static class FixtureBuilder
     private static void Beds(Transform src, Transform dst, string n, Piece piece, ref int fixture)
     {
         var b = ModelBounds(dst);
-        var legacy = src.GetComponent<Bed>();
+        var sourceBed = src.GetComponent<Bed>();
         var template = Catalogue.Named(n == "prop_bed02" ? "bed02" : n == "prop_ashwood_bed" ? "ashwood_bed" : "bed")?.GetComponent<Bed>();
         // The spawn point comes from a bed on the source model, or else from the catalogue bed.
         // Without either, the bounds estimate and identity rotation are kept.
-        var point = legacy ? legacy.m_spawnPoint : template ? template.m_spawnPoint : null;
+        var point = sourceBed ? sourceBed.m_spawnPoint : template ? template.m_spawnPoint : null;
         // Sits 60 % of the model height above the bottom, capped at 0.55: a 0.5 tall model gives
         // 0.3 and a 2 tall model gives 0.55.
         var local = new Vector3(b.center.x, b.min.y + Mathf.Min(b.size.y * 0.6f, 0.55f), b.center.z);
         var rotation = Quaternion.identity;
         if (point)
         {
-            var reference = legacy ? src : template.transform;
+            var reference = sourceBed ? src : template.transform;
             // Only source beds and the two-berth props take their position from the spawn point.
             // The other models keep the bounds estimate and take only its rotation.
-            if (legacy || n is "prop_bed02" or "prop_ashwood_bed") local = reference.InverseTransformPoint(point.position);
+            if (sourceBed || n is "prop_bed02" or "prop_ashwood_bed") local = reference.InverseTransformPoint(point.position);
             rotation = Quaternion.Inverse(reference.rotation) * point.rotation;
         }
         var longWise = b.size.x > b.size.z;
         // A model longer on x than on z is turned a quarter turn so the sleeper lies along it.
-        if (!legacy && longWise) rotation = Quaternion.Euler(0f, 90f, 0f) * rotation;
+        if (!sourceBed && longWise) rotation = Quaternion.Euler(0f, 90f, 0f) * rotation;
         var count = n is "prop_bed02" or "prop_ashwood_bed" or "morkhalla_bedroll1" ? 2 : 1;
         var beds = new List<MonoBehaviour>();
         for (var i = 0; i < count; i++)
@@ -237,8 +237,8 @@ internal static class FixtureBuilder
             // width of 2 gives offsets of -0.5 and +0.5.
             berth.localPosition = local + axis * (count == 1 ? 0f : (i == 0 ? -0.25f : 0.25f) * width);
             berth.localRotation = rotation;
-            var flat = berth.gameObject.AddComponent<WorldBerth>();
-            flat.Slot = ++fixture;
+            var claim = berth.gameObject.AddComponent<WorldBerth>();
+            claim.Slot = ++fixture;
             var bed = berth.gameObject.AddComponent<Bed>();
             bed.m_spawnPoint = berth;
             beds.Add(bed);
@@ -324,10 +324,10 @@ internal static class FixtureBuilder
                 // added, 0.65 further back.
                 if (!layout.groups.ContainsKey(group))
                 {
-                    var legacy = Catalogue.Named("hildir_divan1")?.GetComponent<Chair>();
-                    if (!legacy)
-                        legacy = Catalogue.Source(Design.Read().First(d => d.Id == "hildir_divan1")).GetComponent<Chair>();
-                    AddSeat(group, group.TransformPoint(new Vector3(-0.36f, 0.50f, 0.16f)), rotation, legacy, false, ref layout);
+                    var divan = Catalogue.Named("hildir_divan1")?.GetComponent<Chair>();
+                    if (!divan)
+                        divan = Catalogue.Source(Design.Read().First(d => d.Id == "hildir_divan1")).GetComponent<Chair>();
+                    AddSeat(group, group.TransformPoint(new Vector3(-0.36f, 0.50f, 0.16f)), rotation, divan, false, ref layout);
                 }
                 AddSeat(group, group.TransformPoint(surface - Vector3.forward * 0.65f), rotation, null, true, ref layout);
             }
