@@ -33,7 +33,7 @@ namespace Ellavex.Worldcraft
         /// Each tab-separated row of the embedded resource maps a design id to a cost string in the
         /// receipt format.
         /// </summary>
-        private static Dictionary<string, string> ReadHistorical()
+        private static Dictionary<string, string> ReadLegacyCosts()
         {
             using (Stream source = typeof(BuildReceipts).Assembly.GetManifestResourceStream("Worldcraft.LegacyCosts"))
             using (StreamReader reader = new StreamReader(source))
@@ -48,7 +48,7 @@ namespace Ellavex.Worldcraft
                 return result;
             }
         }
-        private static readonly Dictionary<string, string> historical = ReadHistorical();
+        private static readonly Dictionary<string, string> legacyCosts = ReadLegacyCosts();
         private static readonly Func<ZDO, bool> Cheated = AccessTools.MethodDelegate<Func<ZDO, bool>>(AccessTools.Method(AccessTools.TypeByName("CheatUtils"), "IsCheated", new[] { typeof(ZDO) }));
 
         [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
@@ -141,7 +141,7 @@ namespace Ellavex.Worldcraft
                 {
                     if (zdo.GetBool("zfwc_free_placement"))
                         return false;
-                    if (!historical.TryGetValue(design.Id, out cost))
+                    if (!legacyCosts.TryGetValue(design.Id, out cost))
                         cost = string.Join(",", design.Cost.Select(c => c.Key + ":" + c.Value));
                 }
                 if (cost == Empty)
