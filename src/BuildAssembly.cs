@@ -51,9 +51,9 @@ namespace Ellavex.Worldcraft
         /// </summary>
         internal static List<Piece> Connected(Piece first)
         {
-            List<Piece> result = new List<Piece> { };
+            List<Piece> result = new List<Piece>();
             HashSet<Piece> seen = new HashSet<Piece> { first };
-            Queue<Piece> waiting = new Queue<Piece> { };
+            Queue<Piece> waiting = new Queue<Piece>();
             int mask = LayerMask.GetMask("piece", "piece_nonsolid");
             waiting.Enqueue(first);
             while (waiting.Count > 0)

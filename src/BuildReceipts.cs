@@ -38,7 +38,7 @@ namespace Ellavex.Worldcraft
             using (Stream source = typeof(BuildReceipts).Assembly.GetManifestResourceStream("Worldcraft.LegacyCosts"))
             using (StreamReader reader = new StreamReader(source))
             {
-                Dictionary<string, string> result = new Dictionary<string, string> { };
+                Dictionary<string, string> result = new Dictionary<string, string>();
                 string row;
                 while ((row = reader.ReadLine()) != null)
                 {

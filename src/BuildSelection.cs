@@ -20,7 +20,7 @@ namespace Ellavex.Worldcraft
         /// <summary>
         /// Pieces that stop counting as builds are pruned each update.
         /// </summary>
-        internal static readonly List<Piece> Pieces = new List<Piece> { };
+        internal static readonly List<Piece> Pieces = new List<Piece>();
         private static GameObject preview;
         /// <summary>
         /// pivot is the point aimed at when the move was armed; delta is the offset from it to the
@@ -158,7 +158,7 @@ namespace Ellavex.Worldcraft
                 preview.SetActive(validTarget);
                 // Releasing any continuation key ends the move; only a valid target submits the
                 // offset.
-                if (!continuationKeys.All(UnityEngine.Input.GetKey))
+                if (!continuationKeys.All(Input.GetKey))
                 {
                     if (validTarget)
                         SelectionActions.Submit(Pieces, false, delta);
