@@ -89,7 +89,7 @@ namespace Ellavex.Worldcraft
         /// </summary>
         internal static bool Submit(IReadOnlyList<Piece> selection, bool remove, Vector3 delta)
         {
-            if (Pending || !HammerMenu.IsHammer || !Player.m_localPlayer || Player.m_localPlayer.IsDead() |
+            if (Pending || !HammerMenu.IsHammer || !Player.m_localPlayer || Player.m_localPlayer.IsDead() ||
                 selection.Count == 0 || !(remove ? WorldcraftPlugin.RemoveSelection.Value : WorldcraftPlugin.MovePieces.Value)) return false;
             var payload = new ZPackage();
             payload.Write(remove);
@@ -197,8 +197,8 @@ namespace Ellavex.Worldcraft
                     // Each entry must name an existing, unreserved, not-in-use hammer piece with a
                     // nonzero creator, listed only once. Its saved position must lie within 0.1
                     // units of the server's copy (squared distance 0.01).
-                    if (zdo == null || !seen.Add(id) || reserved.Contains(id) || !Finite(saved) || !BuildAssembly.IsHammerPrefab(zdo.GetPrefab()) |
-                        zdo.GetLong(ZDOVars.s_creator) == 0 || (zdo.GetPosition() - saved).sqrMagnitude > 0.01f | zdo.GetInt(ZDOVars.s_inUse) != 0) return;
+                    if (zdo == null || !seen.Add(id) || reserved.Contains(id) || !Finite(saved) || !BuildAssembly.IsHammerPrefab(zdo.GetPrefab()) ||
+                        zdo.GetLong(ZDOVars.s_creator) == 0 || (zdo.GetPosition() - saved).sqrMagnitude > 0.01f || zdo.GetInt(ZDOVars.s_inUse) != 0) return;
                     reason = "selection outside player's active area";
                     // The source, and for moves also the destination, must lie in the active area
                     // around the player's recorded position.
@@ -433,7 +433,7 @@ namespace Ellavex.Worldcraft
             // Ground pieces must end within 0.5 units of terrain height. Vegetation-ground pieces
             // need a vegetation mask of at least 0.25, except in the Ash Lands, where the mask
             // must not exceed 0.1.
-            if (piece.m_groundOnly | piece.m_groundPiece | piece.m_cultivatedGroundOnly | piece.m_vegetationGroundOnly)
+            if (piece.m_groundOnly || piece.m_groundPiece || piece.m_cultivatedGroundOnly || piece.m_vegetationGroundOnly)
             {
                 if (!heightmap || Mathf.Abs(ZoneSystem.instance.GetGroundHeight(point) - point.y) > 0.5f) return false;
                 if (piece.m_cultivatedGroundOnly && !heightmap.IsCultivated(point)) return false;
