@@ -108,7 +108,7 @@ internal static class EquivalentStationUpgrade
 [HarmonyPatch(typeof(Player), nameof(Player.SetPlacementGhostValid))]
 internal static class CreativeStationPlacement
 {
-    private static readonly System.Func<Player, bool> OverlapsPlayer =
+    private static readonly Func<Player, bool> OverlapsPlayer =
         AccessTools.MethodDelegate<Func<Player, bool>>(AccessTools.Method(typeof(Player), "CheckPlacementGhostVSPlayers"));
     private static void Prefix(Player __instance, ref bool valid, ref Player.PlacementStatus ___m_placementStatus, GameObject ___m_placementGhost)
     {

@@ -130,7 +130,7 @@ public sealed class MemorialDisplay : MonoBehaviour
 [HarmonyPatch(typeof(ItemStand), nameof(ItemStand.UpdateAttach))]
 internal static class MemorialStandProgress
 {
-    private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         System.Reflection.MethodInfo increment = AccessTools.Method(typeof(Game), nameof(Game.IncrementPlayerStat));
         System.Reflection.MethodInfo record = AccessTools.Method(typeof(MemorialStandProgress), nameof(Record));
