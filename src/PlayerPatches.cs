@@ -193,10 +193,10 @@ internal static class MassRepair
         // The targets are connected pieces that have WearNTear, are outside no-build areas when
         // that restriction is on, pass ward access, pass the removal check and are below full
         // health.
-        Piece[] wrecked = BuildAssembly.Connected(___m_hoveringPiece).Where(p =>
+        Piece[] damaged = BuildAssembly.Connected(___m_hoveringPiece).Where(p =>
             p.GetComponent<WearNTear>() && (!WorldcraftPlugin.RestrictPlacement.Value || !Location.IsInsideNoBuildLocation(p.transform.position)) &&
             PrivateArea.CheckAccess(p.transform.position, 0, false, false) && CanRepair(__instance, p) && p.GetComponent<WearNTear>().GetHealthPercentage() < 1f).ToArray();
-        if (wrecked.Length == 0) return true;
+        if (damaged.Length == 0) return true;
         Piece original = ___m_hoveringPiece;
         try
         {
@@ -204,14 +204,14 @@ internal static class MassRepair
             repaired = false;
             // The first damaged piece goes through the native repair, so its normal conditions
             // still apply. If that fails, the others are not touched.
-            ___m_hoveringPiece = wrecked[0];
+            ___m_hoveringPiece = damaged[0];
             NativeRepair(__instance, toolItem, repairPiece);
             if (repaired)
             {
                 int count = 1;
                 // For example, with five damaged pieces, if the first and three of the other four
                 // succeed, the message shows 4.
-                foreach (Piece piece in wrecked.Skip(1))
+                foreach (Piece piece in damaged.Skip(1))
                     if (piece.GetComponent<WearNTear>().Repair()) count++;
                 __instance.Message(MessageHud.MessageType.TopLeft, string.Format(Words.Local("$wc_repaired_many"), count));
             }

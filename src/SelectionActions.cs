@@ -51,7 +51,7 @@ namespace Ellavex.Worldcraft
         private static readonly Func<PrivateArea, bool> Enabled = AccessTools.MethodDelegate<Func<PrivateArea, bool>>(AccessTools.Method(typeof(PrivateArea), "IsEnabled"));
         private static readonly Func<PrivateArea, long, bool> Permitted = AccessTools.MethodDelegate<Func<PrivateArea, long, bool>>(AccessTools.Method(typeof(PrivateArea), "IsPermitted"));
         private static readonly Func<PrivateArea, Vector3, float, bool> Inside = AccessTools.MethodDelegate<Func<PrivateArea, Vector3, float, bool>>(AccessTools.Method(typeof(PrivateArea), "IsInside"));
-        private static readonly Action<WearNTear> Colliders = AccessTools.MethodDelegate<Action<WearNTear>>(AccessTools.Method(typeof(WearNTear), "SetupColliders"));
+        private static readonly Action<WearNTear> SetupColliders = AccessTools.MethodDelegate<Action<WearNTear>>(AccessTools.Method(typeof(WearNTear), "SetupColliders"));
         private static readonly Action<WearNTear> ClearSupport = AccessTools.MethodDelegate<Action<WearNTear>>(AccessTools.Method(typeof(WearNTear), "ClearCachedSupport"));
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace Ellavex.Worldcraft
 
             foreach (var wear in piece.GetComponentsInChildren<WearNTear>())
             {
-                Colliders(wear);
+                SetupColliders(wear);
                 ClearSupport(wear);
                 // The wear component's cache-clearing handler is unhooked from its previous
                 // heightmap and hooked to the one under its new spot. A delegate made for the same
